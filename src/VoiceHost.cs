@@ -49,7 +49,7 @@ internal class VoiceHost {
     // code 2 rather than blocking under the gate.
     lock(outputGate){if(!output.TryAdd(json.Serialize(value)))Environment.Exit(2);}
   }
-  private static void Status(){Emit(new {type="voiceState",phase=phase,online=online,pressed=pressed});}
+  private static void Status(){Emit(new {type="voiceState",phase=phase,connected=online,ptt=pressed});}
   private static void Initialize(string folder){
     AppDomain.CurrentDomain.AssemblyResolve += delegate(object sender,ResolveEventArgs request){
       string path=Path.Combine(folder,new AssemblyName(request.Name).Name+".dll");

@@ -220,7 +220,7 @@ class Hoppie : IDisposable
                     { "type", type },
                     { "packet", packet }
                 }))
-                using (var request = new HttpRequestMessage(HttpMethod.Post, "https://www.hoppie.nl/acars/system/connect.html"))
+                using (var request = new HttpRequestMessage(HttpMethod.Post, Environment.GetEnvironmentVariable("HOPPIE_URL") ?? "https://www.hoppie.nl/acars/system/connect.html"))
                 {
                     request.Content = formContent;
                     // Headers-only completion lets the body be read in chunks under the cap below

@@ -15,4 +15,4 @@ for p in src/Mobile.csproj stubs/EventBus/EventBus.csproj stubs/Hoppie/Hoppie.cs
   dotnet build -nologo -v q "$p"
 done
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
-xvfb-run -a mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Debug/net48/Mobile.Tests.dll
+xvfb-run -a mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/bin/Debug/net48/Mobile.Tests.dll -noshadow

@@ -17,6 +17,9 @@ static class Helpers
     public static readonly string Exe = typeof(Program).Assembly.Location;
     public static readonly string VoiceFolder = Path.Combine(Root, "stubs/GeoVR/bin");
 
+    // The phone's blocking waits on asynchronous sockets would otherwise starve the two-core pool.
+    static Helpers() { ThreadPool.SetMinThreads(64, 64); }
+
     public static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
     public static string Folder() { string d = Path.Combine(Path.GetTempPath(), "mobile-test-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(d); return d; }
 

@@ -53,9 +53,10 @@ public class BridgeTests
         int port = Helpers.FreePort();
         using (Program.Create(Helpers.Config(port), "secret", false, true))
         using (var phone = new Phone(port, "secret"))
+        using (new Timer(_ => { try { phone.Send(JsonHelper.Obj("type", "hello")); } catch { } }, null, 0, 500))
         {
             phone.Wait("state");
-            Thread.Sleep(7000);
+            Thread.Sleep(6500);
             Assert.NotNull(phone.Closed);
         }
     }

@@ -105,7 +105,8 @@ class Phone : IDisposable
     }
 
     // Sends a heartbeat each second, as the page does.
-    public Timer Beat() { return new Timer(_ => { try { Send(JsonHelper.Obj("type", "heartbeat")); } catch { } }, null, 0, 1000); }
+    Timer beat;
+    public Timer Beat() { return beat = new Timer(_ => { try { Send(JsonHelper.Obj("type", "heartbeat")); } catch { } }, null, 0, 1000); }
 
     public void Dispose() { try { socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None).Wait(2000); } catch { } socket.Dispose(); }
 }

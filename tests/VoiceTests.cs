@@ -13,10 +13,12 @@ public class VoiceTests
         Assert.True(JsonHelper.GetBool(JsonHelper.Parse(r.Item2.Trim().Split('\n').Last()), "ok"));
     }
 
-    static Phone Linked(int hostPort, string folder)
+    readonly System.Collections.Generic.List<IDisposable> bridges = new System.Collections.Generic.List<IDisposable>();
+
+    Phone Linked(int hostPort, string folder)
     {
         int port = Helpers.FreePort();
-        Program.Create(Helpers.Config(port, hostPort, folder), "secret", false, true);
+        bridges.Add(Program.Create(Helpers.Config(port, hostPort, folder), "secret", false, true));
         var phone = new Phone(port, "secret");
         phone.Beat();
         phone.Send(JsonHelper.Obj("type", "hostConnect"));
@@ -60,7 +62,7 @@ public class VoiceTests
                 phone.Send(JsonHelper.Obj("type", "voiceDisconnect"));
                 phone.Wait("voiceState", v => JsonHelper.GetString(v, "phase") == "stopped");
             }
-            finally { bus.Kill(); }
+            finally { bus.Kill(); bridges.ForEach(b => b.Dispose()); }
         }
     }
 }

@@ -109,8 +109,7 @@ namespace Mobile {
       case "ptt": bool down = JsonHelper.GetBool(m, "down"); if (JsonHelper.GetBool(voice.Status, "connected")) voice.Ptt(down); else host.Ptt(down); break;
       default: host.Send(m); break;
      }
-     object taskId = id;
-     if (task != null) { task.ContinueWith(t => { lock (gate) Result(peer, taskId, t.Exception); }); return; }
+     if (task != null) { task.ContinueWith(t => { lock (gate) Result(peer, id, t.Exception); }); return; }
      Result(peer, id, null);
     }
    } catch (Exception e) { lock (gate) Result(peer, id, e); }

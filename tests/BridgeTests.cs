@@ -1,6 +1,8 @@
 using System;
+using System.IO;
 using System.Linq;
-using System.Net.WebSockets;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Mobile;
 using Xunit;
@@ -27,17 +29,33 @@ public class BridgeTests
     }
 
     [Fact]
-    public void WrongTokenIsClosedWith1008()
+    public void WrongTokenIsClosedWith1008AndOneCloseFrame()
     {
         int port = Helpers.FreePort();
         using (var bridge = Program.Create(Helpers.Config(port), "secret", false, true))
-        using (var phone = new Phone(port, "guess"))
+        using (var tcp = new TcpClient("127.0.0.1", port))
         {
-            Assert.Throws<TimeoutException>(() => phone.Wait("state", null, 3));
-            Assert.Equal(WebSocketCloseStatus.PolicyViolation, phone.Closed);
+            var s = tcp.GetStream(); s.ReadTimeout = 5000;
+            Write(s, Encoding.ASCII.GetBytes("GET /ws HTTP/1.1\r\nHost: 127.0.0.1\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Key: dGhlIHNhbXBsZSBub25jZQ==\r\nSec-WebSocket-Version: 13\r\n\r\n"));
+            var head = new StringBuilder();
+            while (!head.ToString().EndsWith("\r\n\r\n")) head.Append((char)JsonHelper.Read(s, 1)[0]);
+            Assert.StartsWith("HTTP/1.1 101", head.ToString());
+            Write(s, Frame(1, Encoding.UTF8.GetBytes(JsonHelper.Json(JsonHelper.Obj("type", "hello", "token", "guess")))));
+            byte[] close = JsonHelper.Read(s, 2);
+            Assert.Equal(0x88, close[0]);
+            byte[] payload = JsonHelper.Read(s, close[1]);
+            Assert.Equal(1008, payload[0] * 256 + payload[1]);
+            Assert.Equal("配对码无效", Encoding.UTF8.GetString(payload, 2, payload.Length - 2));
+            // Answered at once, as a browser does: the connection then ends with no second close frame.
+            Write(s, Frame(8, new byte[] { 0x03, 0xF0 }));
+            Assert.Equal(0, s.Read(new byte[16], 0, 16));
             Assert.Contains("已配对手机 0", bridge.Summary);
         }
     }
+
+    static void Write(Stream s, byte[] b) { s.Write(b, 0, b.Length); }
+    // A final, masked client frame under 126 bytes; a zero mask leaves the payload as it is.
+    static byte[] Frame(int opcode, byte[] payload) { return new byte[] { (byte)(0x80 | opcode), (byte)(0x80 | payload.Length), 0, 0, 0, 0 }.Concat(payload).ToArray(); }
 
     [Fact]
     public void TakenPortThrowsSocketException()

@@ -14,7 +14,7 @@ namespace Mobile {
  /// incoming frames on the caller's thread.
  /// </summary>
  class Peer : IDisposable {
-  readonly TcpClient client; readonly NetworkStream stream; int closed; long queued;
+  readonly TcpClient client; readonly NetworkStream stream; int closed, closing; long queued;
   public bool Auth; public Action<byte[], bool> Received; public Action Ended;
   readonly BlockingCollection<byte[]> outgoing = new BlockingCollection<byte[]>(128);
   public long Beat = JsonHelper.Now;
@@ -40,6 +40,7 @@ namespace Mobile {
    catch (InvalidOperationException) { Interlocked.Add(ref queued, -frame.Length); }
   }
   public void Close(int code, string reason) {
+   if (Interlocked.Exchange(ref closing, 1) != 0) return;
    byte[] text = Encoding.UTF8.GetBytes(reason);
    Send(Proto.ConcatBytes(new[] { (byte)(code >> 8), (byte)code }, text), 8);
    // The 80 ms delay gives the writer task time to send the close frame before the socket is

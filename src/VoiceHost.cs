@@ -97,7 +97,7 @@ internal class VoiceHost {
       // Each 20 ms tick reads 960 samples, one 20 ms frame at 48 kHz, and emits them as 1920 bytes
       // of PCM.
       if(!online)return; float[] samples=new float[960];ReadAudio(samples);Emit(new {type="audio",data=Convert.ToBase64String(ToPcm(samples))});
-    }catch{Release();online=false;phase="audio-error";Status();}finally{Monitor.Exit(gate);}
+    }catch{try{Release();}catch{}online=false;phase="audio-error";Status();}finally{Monitor.Exit(gate);}
   }
   private static string Text(Dictionary<string,object> m,string key){return m.ContainsKey(key)?Convert.ToString(m[key]):"";}
   private static double Number(Dictionary<string,object> m,string key){return m.ContainsKey(key)?Convert.ToDouble(m[key]):0;}

@@ -65,4 +65,22 @@ public class VoiceTests
             finally { bus.Kill(); bridges.ForEach(b => b.Dispose()); }
         }
     }
+
+    public class FailingDevice
+    {
+        public int Read(float[] buffer, int offset, int count) { throw new System.IO.IOException(); }
+        public void PTT(bool active) { throw new System.IO.IOException(); }
+    }
+
+    [Fact]
+    public void AudioFailureWhoseReleaseFailsTooIsReported()
+    {
+        const System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+        Func<string, System.Reflection.FieldInfo> field = name => typeof(VoiceHost).GetField(name, flags);
+        foreach (var name in new[] { "client", "card", "provider" }) field(name).SetValue(null, new FailingDevice());
+        field("online").SetValue(null, true);
+        typeof(VoiceHost).GetMethod("Tick", flags).Invoke(null, new object[] { null });
+        Assert.Equal("audio-error", field("phase").GetValue(null));
+        Assert.False((bool)field("online").GetValue(null));
+    }
 }

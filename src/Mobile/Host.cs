@@ -160,10 +160,12 @@ namespace Mobile
                     changed = true;
                     Notice(a.Sub(200).GetString(1));
                     // Fires every second, starting one second after acceptance.
+                    int g = generation;
                     heartbeat = new Timer(_ =>
                     {
                         lock (gate)
                         {
+                            if (g != generation) return;
                             try
                             {
                                 // The link is dropped when no frame has arrived for more than 6000

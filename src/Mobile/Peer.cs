@@ -43,15 +43,15 @@ namespace Mobile {
    if (Interlocked.Exchange(ref closing, 1) != 0) return;
    byte[] text = Encoding.UTF8.GetBytes(reason);
    Send(Proto.ConcatBytes(new[] { (byte)(code >> 8), (byte)code }, text), 8);
-   // The 80 ms delay gives the writer task time to send the close frame before the socket is
-   // closed.
+   // The writer closes the socket once it has sent the close frame; the 80 ms delay closes it in
+   // any case.
    Task.Delay(80).ContinueWith(_ => Dispose());
   }
   public void Run() {
    Task.Run(() => {
     // Queued bytes are subtracted only after the write finishes, so the backlog count includes
     // frames in flight.
-    try { foreach (byte[] frame in outgoing.GetConsumingEnumerable()) { stream.Write(frame, 0, frame.Length); Interlocked.Add(ref queued, -frame.Length); } }
+    try { foreach (byte[] frame in outgoing.GetConsumingEnumerable()) { stream.Write(frame, 0, frame.Length); Interlocked.Add(ref queued, -frame.Length); if (frame[0] == 0x88) break; } }
     catch { }
     finally { Dispose(); }
    });
@@ -97,7 +97,7 @@ namespace Mobile {
      }
     }
    } catch { Close(1008, "连接中断或报文无效"); }
-   finally { Dispose(); }
+   finally { if (closing == 0) Dispose(); }
   }
   public void Dispose() {
    // Only the first call proceeds, so Ended fires once whether the reader, writer or Close
